@@ -1,0 +1,10 @@
+namespace GARVALIA.InfoNiv.Core.Shared.Enums
+{
+    public enum Statut
+    {
+        EnAttente,
+        EnTraitement,
+        Traite,
+        Erreur
+    }
+}
