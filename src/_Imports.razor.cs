@@ -1,9 +1,7 @@
-using GARVALIA.InfoNiv.Core.Shared.Requests.ColumnFilters;
 using GARVALIA.InfoNiv.Core.Shared.Resources;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.Extensions.Localization;
-using GARVALIA.InfoNiv.Client.Components.DataTable.Bas;
 using System.ComponentModel.DataAnnotations;
 
 namespace GARVALIA.InfoNiv.Client

@@ -7,12 +7,10 @@ using Microsoft.JSInterop;
 
 namespace GARVALIA.InfoNiv.Client.Components;
 
-public class CultureDropDown : ComponentBase
+public partial class CultureDropDown : ComponentBase
 {
     [Inject] 
     private NavigationManager UrlHelpers { get; set; }
-    [Inject] 
-    private IJSRuntime JSRuntime { get; set; }
     [Inject] 
     private  HttpClient Http { get; set; }
     

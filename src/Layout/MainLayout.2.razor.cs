@@ -17,7 +17,7 @@ using System.Net.Http.Json;
 
 namespace GARVALIA.InfoNiv.Client.Layout;
 
-public class MainLayout : LayoutComponentBase
+public partial class MainLayout : LayoutComponentBase
 {
     private const string LogoutIcon = "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M17 7l-1.41 1.41L18.17 11H8v2h10.17l-2.58 2.58L17 17l5-5zM4 5h8V3H4c-1.1 0-2 .9-2 2v14c0 1.1.9 2 2 2h8v-2H4V5z\"/>";
 
@@ -41,8 +41,6 @@ public class MainLayout : LayoutComponentBase
     [Inject]
     private IWebAssemblyHostEnvironment _env { get; set; } = null!;
 
-    [Inject]
-    private IStringLocalizer<InfoNivStrings> L { get; set; } = null!;
     [Inject]
     private IConfiguration _configuration { get; set; } = null!;
     [Inject]
@@ -165,6 +163,8 @@ public class MainLayout : LayoutComponentBase
         builder.CloseComponent();
         builder.OpenComponent<MudSnackbarProvider>(47);
         builder.CloseComponent();
+        builder.OpenComponent<MudPopoverProvider>(48);
+        builder.CloseComponent();
     }
 
     /// <summary>
@@ -281,7 +281,7 @@ public class MainLayout : LayoutComponentBase
 
     MudTheme GarvaliaCustomTheme = new()
     {
-        Palette = new PaletteLight()
+        PaletteLight = new PaletteLight()
         {
             Primary = Colors.Blue.Darken1,
             Secondary = Colors.Orange.Darken1

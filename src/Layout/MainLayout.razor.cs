@@ -1,7 +1,5 @@
 using GARVALIA.InfoNiv.Client.Components;
-using GARVALIA.InfoNiv.Client.Models;
 using GARVALIA.InfoNiv.Core.Shared.Resources;
-using GARVALIA.InfoNiv.Core.Shared.Resources.Identification;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Extensions.Localization;

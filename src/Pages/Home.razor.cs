@@ -23,7 +23,7 @@ namespace GARVALIA.InfoNiv.Client.Pages;
 /// </summary>
 [Authorize]
 [Route("/")]
-public class Home : ComponentBase
+public partial class Home : ComponentBase
 {
     private const string SearchIcon = "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M15.5 14h-.79l-.28-.27C15.41 12.59 16 11.11 16 9.5 16 5.91 13.09 3 9.5 3S3 5.91 3 9.5 5.91 16 9.5 16c1.61 0 3.09-.59 4.23-1.57l.27.28v.79l5 4.99L20.49 19l-4.99-5zm-6 0C7.01 14 5 11.99 5 9.5S7.01 5 9.5 5 14 7.01 14 9.5 11.99 14 9.5 14z\"/>";
 
@@ -35,9 +35,6 @@ public class Home : ComponentBase
     private GridSort<VehiculeDto> sortByDateEntreeVigueur = GridSort<VehiculeDto>.ByAscending(p => p.DateEntreeVigueur);
 
     private NivInputForm model = new();
-
-    [Inject]
-    private IStringLocalizer<InfoNivStrings> L { get; set; } = null!;
 
     [Inject]
     private HttpClient Http { get; set; } = null!;
@@ -64,6 +61,9 @@ public class Home : ComponentBase
         builder.OpenComponent<EditForm>(6);
         builder.AddComponentParameter(7, "Model", model);
         builder.AddComponentParameter(8, "OnValidSubmit", EventCallback.Factory.Create<EditContext>(this, SubmitValidForm));
+        // MudBlazor 7 marks the required field "required" for the browser, whose own check would stop
+        // the submit before the [Required] message can show.
+        builder.AddAttribute(108, "novalidate", true);
         // EditForm hands its EditContext to this fragment. The fragment ignores it and binds
         // through the model field instead.
         builder.AddAttribute(9, "ChildContent", (RenderFragment<EditContext>)(context => form =>

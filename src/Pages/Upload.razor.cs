@@ -21,6 +21,9 @@ using Microsoft.Extensions.Localization;
 using MudBlazor;
 using Align = Microsoft.AspNetCore.Components.QuickGrid.Align;
 using SortDirection = Microsoft.AspNetCore.Components.QuickGrid.SortDirection;
+using FichierPropertyColumn = Microsoft.AspNetCore.Components.QuickGrid.PropertyColumn<GARVALIA.InfoNiv.Core.Shared.Dtos.FichierDto, string>;
+using FichierDatePropertyColumn = Microsoft.AspNetCore.Components.QuickGrid.PropertyColumn<GARVALIA.InfoNiv.Core.Shared.Dtos.FichierDto, System.DateTime>;
+using FichierTemplateColumn = Microsoft.AspNetCore.Components.QuickGrid.TemplateColumn<GARVALIA.InfoNiv.Core.Shared.Dtos.FichierDto>;
 
 namespace GARVALIA.InfoNiv.Client.Pages;
 
@@ -28,17 +31,12 @@ namespace GARVALIA.InfoNiv.Client.Pages;
 
 [AllowAnonymous]
 [Route("/upload")]
-public class Upload : ComponentBase
+public partial class Upload : ComponentBase
 {
-    [Inject]
-    private IStringLocalizer<InfoNivStrings> L { get; set; } = default!;
     [Inject]
     private IHttpClientFactory _clientFactory { get; set; } = default!;
     [Inject]
     private IConfiguration _configuration { get; set; } = default!;
-
-    [Inject]
-    private NavigationManager Navigation { get; set; }
 
     [Inject]
     private HttpClient Http { get; set; }
@@ -94,7 +92,7 @@ public class Upload : ComponentBase
         builder.AddComponentParameter(7, "ChildContent", (RenderFragment)(titre =>
         {
             titre.AddContent(0, L[InfoNivStrings.ChoisirFichierATeleverser].Value);
-            titre.OpenComponent<MudChip>(1);
+            titre.OpenComponent<MudChip<string>>(1);
             titre.AddComponentParameter(2, "Color", Color.Secondary);
             titre.AddComponentParameter(3, "Variant", Variant.Outlined);
             titre.AddComponentParameter(4, "Size", Size.Small);
@@ -117,14 +115,12 @@ public class Upload : ComponentBase
         builder.AddComponentParameter(18, "OnFilesChanged", EventCallback.Factory.Create<InputFileChangeEventArgs>(this, LoadFileAsync));
         // Only one file can be picked, so LoadFileAsync reads e.File.
         builder.AddComponentParameter(19, "MaximumFileCount", 1);
-        builder.AddComponentParameter(20, "ButtonTemplate", (RenderFragment<FileUploadButtonTemplateContext<IBrowserFile>>)(context => bouton =>
+        builder.AddComponentParameter(20, "ActivatorContent", (RenderFragment)(bouton =>
         {
             bouton.OpenComponent<MudButton>(0);
-            bouton.AddComponentParameter(1, "HtmlTag", "label");
             bouton.AddComponentParameter(2, "Variant", Variant.Filled);
             bouton.AddComponentParameter(3, "Color", Color.Primary);
             bouton.AddComponentParameter(4, "StartIcon", AttachIcon);
-            bouton.AddComponentParameter(5, "for", context.Id);
             // This blocks a new selection while the file is being read or uploaded, since
             // isLoading covers both.
             bouton.AddComponentParameter(6, "Disabled", isLoading);
@@ -249,7 +245,7 @@ public class Upload : ComponentBase
             {
                 texte.AddContent(0, fichier.Nom);
                 texte.AddMarkupContent(1, " ");
-                texte.OpenComponent<MudChip>(2);
+                texte.OpenComponent<MudChip<string>>(2);
                 texte.AddComponentParameter(3, "Variant", Variant.Text);
                 texte.AddComponentParameter(4, "Color", Color.Secondary);
                 texte.AddComponentParameter(5, "ChildContent", (RenderFragment)(chip =>
@@ -323,7 +319,7 @@ public class Upload : ComponentBase
 
     private void RenderColonnes(RenderTreeBuilder builder)
     {
-        builder.OpenComponent<PropertyColumn<FichierDto, string>>(0);
+        builder.OpenComponent<FichierPropertyColumn>(0);
         builder.AddComponentParameter(1, "Title", L[InfoNivStrings.NomFichier].Value);
         builder.AddComponentParameter(2, "Property", (Expression<Func<FichierDto, string>>)(p => p.Nom));
         builder.AddComponentParameter(3, "Sortable", true);
@@ -334,7 +330,7 @@ public class Upload : ComponentBase
         // sequence numbers after it stay fixed whether or not it is rendered.
         if (resultat.AfficherUploader)
         {
-            builder.OpenComponent<PropertyColumn<FichierDto, string>>(5);
+            builder.OpenComponent<FichierPropertyColumn>(5);
             builder.AddComponentParameter(6, "Title", L[InfoNivStrings.TeleversePar].Value);
             builder.AddComponentParameter(7, "Property", (Expression<Func<FichierDto, string>>)(p => p.CodeUtilisateur));
             builder.AddComponentParameter(8, "Sortable", true);
@@ -342,14 +338,14 @@ public class Upload : ComponentBase
             builder.CloseComponent();
         }
 
-        builder.OpenComponent<PropertyColumn<FichierDto, string>>(10);
+        builder.OpenComponent<FichierPropertyColumn>(10);
         builder.AddComponentParameter(11, "Title", "Format");
         builder.AddComponentParameter(12, "Property", (Expression<Func<FichierDto, string>>)(p => p.Type));
         builder.AddComponentParameter(13, "Sortable", true);
         builder.AddComponentParameter(14, "Align", Align.Start);
         builder.CloseComponent();
 
-        builder.OpenComponent<TemplateColumn<FichierDto>>(15);
+        builder.OpenComponent<FichierTemplateColumn>(15);
         builder.AddComponentParameter(16, "Title", L[InfoNivStrings.Taille].Value);
         builder.AddComponentParameter(17, "SortBy", sortByTaille);
         builder.AddComponentParameter(18, "Align", Align.End);
@@ -363,7 +359,7 @@ public class Upload : ComponentBase
         }));
         builder.CloseComponent();
 
-        builder.OpenComponent<TemplateColumn<FichierDto>>(20);
+        builder.OpenComponent<FichierTemplateColumn>(20);
         builder.AddComponentParameter(21, "Title", L[InfoNivStrings.NbEnregistrement].Value);
         builder.AddComponentParameter(22, "SortBy", sortByNbEnregistrement);
         builder.AddComponentParameter(23, "Align", Align.End);
@@ -374,7 +370,7 @@ public class Upload : ComponentBase
         }));
         builder.CloseComponent();
 
-        builder.OpenComponent<PropertyColumn<FichierDto, DateTime>>(25);
+        builder.OpenComponent<FichierDatePropertyColumn>(25);
         builder.AddComponentParameter(26, "Title", L[InfoNivStrings.DateSoumission].Value);
         // Newest submissions appear first by default. The format keeps a literal h between hours
         // and minutes, for example 14h05.
@@ -386,7 +382,7 @@ public class Upload : ComponentBase
         builder.AddComponentParameter(32, "Align", Align.Center);
         builder.CloseComponent();
 
-        builder.OpenComponent<TemplateColumn<FichierDto>>(33);
+        builder.OpenComponent<FichierTemplateColumn>(33);
         builder.AddComponentParameter(34, "Title", L[InfoNivStrings.Statut].Value);
         builder.AddComponentParameter(35, "SortBy", sortByStatut);
         builder.AddComponentParameter(36, "Align", Align.Start);
@@ -423,7 +419,7 @@ public class Upload : ComponentBase
         // As in RenderAlert, the region lets each status reuse inner sequences 0–4. The outer
         // number differs per status so a change of status replaces the chip.
         builder.OpenRegion(sequence);
-        builder.OpenComponent<MudChip>(0);
+        builder.OpenComponent<MudChip<string>>(0);
         builder.AddComponentParameter(1, "Size", Size.Small);
         builder.AddComponentParameter(2, "Variant", Variant.Text);
         builder.AddComponentParameter(3, "Color", couleur);
@@ -579,7 +575,7 @@ public class Upload : ComponentBase
                 // InfoZone address, so the user sees the reason before leaving.
                 if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
-                    await DialogService.ShowMessageBox($"{L[InfoNivStrings.Erreur]}!", new MarkupString(problemDetails ?? ""), "OK", options: new DialogOptions { CloseOnEscapeKey = true, DisableBackdropClick = true });
+                    await DialogService.ShowMessageBox($"{L[InfoNivStrings.Erreur]}!", new MarkupString(problemDetails ?? ""), "OK", options: new DialogOptions { CloseOnEscapeKey = true, BackdropClick = false });
                     // forceLoad leaves the Blazor app instead of routing inside it.
                     Navigation.NavigateTo($"{_configuration["InfoZoneBaseUrl"]}", forceLoad: true);
                 }

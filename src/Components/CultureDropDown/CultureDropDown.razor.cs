@@ -1,10 +1,9 @@
-using GARVALIA.InfoNiv.Client.Models.Culture;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using MudBlazor;
 using System.Text.Json.Nodes;
 
-namespace GARVALIA.InfoNiv.Client.Components.CultureDropDown
+namespace GARVALIA.InfoNiv.Client.Components
 {
     public partial class CultureDropDown
     {

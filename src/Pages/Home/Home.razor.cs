@@ -1,7 +1,4 @@
-using GARVALIA.InfoNiv.Core.Shared.Models;
-using GARVALIA.InfoNiv.Core.Shared.Requests;
 using GARVALIA.InfoNiv.Core.Shared.Resources;
-using GARVALIA.InfoNiv.Core.Shared.Utilities;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.QuickGrid;
@@ -9,13 +6,9 @@ using Microsoft.Extensions.Localization;
 using MudBlazor;
 using System.Security.Claims;
 using System.Text.Json;
-using GARVALIA.InfoNiv.Client.Components.DataTable;
-using GARVALIA.InfoNiv.Core.Shared.Requests.Values;
 using MudBlazor.Services;
-using GARVALIA.InfoNiv.Core.Shared.Requests.ColumnFilters;
-using GARVALIA.InfoNiv.Client.Components.DataTable.Bas;
 
-namespace GARVALIA.InfoNiv.Client.Pages.Home
+namespace GARVALIA.InfoNiv.Client.Pages
 {
     public partial class Home
     {
