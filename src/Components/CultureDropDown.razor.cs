@@ -74,7 +74,7 @@ public partial class CultureDropDown : ComponentBase
     {
         // CultureInfo overrides Equals by name, so picking the language already in effect does
         // nothing: no storage write, no server call and no reload.
-        if (CultureInfo.CurrentCulture != newCulture)
+        if (!CultureInfo.CurrentCulture.Equals(newCulture))
         {
             ((IJSInProcessRuntime)JSRuntime).InvokeVoid("blazorCulture.set", newCulture.Name);
             selectedCulture = newCulture;
