@@ -15,9 +15,8 @@ public static class InfoNivApiStandIn
     {
         var api = app.MapGroup("/api");
 
-        api.MapPost("/Langage", ([FromBody] string langue, StubState state, ILogger<StubState> log) =>
+        api.MapPost("/Langage", ([FromBody] string langue, ILogger<StubState> log) =>
         {
-            state.Langue = langue;
             log.LogInformation("Langue du client : {Langue}", langue);
             return Results.Ok();
         });

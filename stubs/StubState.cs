@@ -37,8 +37,6 @@ public class StubState
 
     public ConcurrentQueue<FichierDto> Fichiers { get; } = new();
 
-    public string? Langue { get; set; }
-
     public static string NouveauJeton() => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
 
     private static T Lire<T>(string chemin) => JsonSerializer.Deserialize<T>(File.ReadAllText(chemin))!;

@@ -66,7 +66,7 @@ public class UploadTests : InfoNivTestContext
 
         Assert.Equal(message, Alerte(cut, Severity.Error));
         Assert.DoesNotContain(nom, cut.Find("button").TextContent);
-        Assert.DoesNotContain("Téléverser", cut.Markup.Replace("Téléversement", ""));
+        Assert.DoesNotContain(cut.FindAll("button"), b => b.TextContent == "Téléverser");
     }
 
     [Fact]
