@@ -1,6 +1,8 @@
+using System.Net;
 using Bunit;
 using GARVALIA.InfoNiv.Client.Pages;
 using GARVALIA.InfoNiv.Core.Shared.Dtos;
+using MudBlazor;
 
 namespace GARVALIA.InfoNiv.Client.Tests;
 
@@ -44,6 +46,21 @@ public class HomeTests : InfoNivTestContext
         Assert.Contains("Le NIV est obligatoire.", cut.Markup);
         Assert.Empty(Requetes);
         Assert.Empty(cut.FindAll("table"));
+    }
+
+    [Fact]
+    public void FailedSearchShowsReasonFreesButtonsAndDropsEarlierResults()
+    {
+        var messages = Render<MudSnackbarProvider>();
+        var cut = Rechercher("2HGFC2F59JH542113");
+        cut.WaitForAssertion(() => Assert.NotEmpty(cut.FindAll("table")));
+        Api = _ => new HttpResponseMessage(HttpStatusCode.InternalServerError);
+
+        cut.Find("form").Submit();
+
+        messages.WaitForAssertion(() => Assert.Contains("Erreur: ", messages.Markup));
+        Assert.Empty(cut.FindAll("table"));
+        Assert.DoesNotContain(cut.FindAll("button"), b => b.HasAttribute("disabled"));
     }
 
     [Fact]

@@ -39,6 +39,9 @@ public partial class Home : ComponentBase
     [Inject]
     private HttpClient Http { get; set; } = null!;
 
+    [Inject]
+    private ISnackbar Snackbar { get; set; } = null!;
+
     private bool isLoading = false;
     private List<VehiculeDto>? infoNivs;
 
@@ -301,6 +304,14 @@ public partial class Home : ComponentBase
             // Redirect sends the user to sign-in when no access token can be obtained for the
             // call.
             exception.Redirect();
+        }
+        catch (Exception exception)
+        {
+            // A failed request or an error status ends the search: the buttons work again, no
+            // earlier results stay on screen, and the reason shows in a snackbar.
+            infoNivs = null;
+            isLoading = false;
+            Snackbar.Add($"{L[InfoNivStrings.Erreur]}: {exception.Message}", Severity.Error);
         }
     }
 
