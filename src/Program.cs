@@ -52,9 +52,10 @@ namespace GARVALIA.InfoNiv.Client
             IJSRuntime jsRuntime = host.Services.GetRequiredService<IJSRuntime>();
             Uri uri = new Uri(host.Services.GetRequiredService<NavigationManager>().Uri);
             // A "lang" query value wins over the stored choice and is saved back through
-            // blazorCulture.set, so it persists across later visits.
+            // blazorCulture.set, so it persists across later visits. A query or stored value that
+            // names no culture is ignored, so it is never saved and cannot stop the start.
             string? lang = HttpUtility.ParseQueryString(uri.Query)["lang"];
-            if (lang != null)
+            if (lang != null && IsKnownCulture(lang))
             {
                 culture = lang;
                 await jsRuntime.InvokeVoidAsync("blazorCulture.set", culture);
@@ -62,13 +63,12 @@ namespace GARVALIA.InfoNiv.Client
             else
             {
                 string? storedCulture = await jsRuntime.InvokeAsync<string>("blazorCulture.get");
-                if (storedCulture != null)
+                if (storedCulture != null && IsKnownCulture(storedCulture))
                 {
                     culture = storedCulture;
                 }
             }
 
-            // An unknown culture name throws here, before the host starts.
             CultureInfo cultureInfo = CultureInfo.GetCultureInfo(culture);
 
             CultureInfo.CurrentCulture = cultureInfo;
@@ -82,6 +82,19 @@ namespace GARVALIA.InfoNiv.Client
             CultureInfo.DefaultThreadCurrentUICulture = cultureInfo;
 
             await host.RunAsync();
+        }
+
+        private static bool IsKnownCulture(string name)
+        {
+            try
+            {
+                CultureInfo.GetCultureInfo(name);
+                return true;
+            }
+            catch (CultureNotFoundException)
+            {
+                return false;
+            }
         }
     }
 }
