@@ -183,6 +183,18 @@ public class UploadTests : InfoNivTestContext
         cut.WaitForAssertion(() => Assert.Equal(avant + 1, Chemins().Count(c => c == "/api/FichierAssureur/MesFichiers")));
     }
 
+    [Fact]
+    public async Task LeavingThePageStopsThe30SecondRefresh()
+    {
+        RenderUpload();
+        var avant = Chemins().Count;
+
+        await DisposeComponentsAsync();
+        await Task.Delay(TimeSpan.FromSeconds(31));
+
+        Assert.Equal(avant, Chemins().Count);
+    }
+
     private sealed record Fichier(string Name, string ContentType, long Size, byte[] Contenu) : IBrowserFile
     {
         public DateTimeOffset LastModified => DateTimeOffset.Now;

@@ -31,7 +31,7 @@ namespace GARVALIA.InfoNiv.Client.Pages;
 
 [AllowAnonymous]
 [Route("/upload")]
-public partial class Upload : ComponentBase
+public partial class Upload : ComponentBase, IDisposable
 {
     [Inject]
     private IHttpClientFactory _clientFactory { get; set; } = default!;
@@ -59,6 +59,7 @@ public partial class Upload : ComponentBase
     private bool isLoading = false;
     private bool isUploading = false;
     private bool isRefreshing = false;
+    private Timer? timer;
 
     private const string AttachIcon = "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M16.5 6v11.5c0 2.21-1.79 4-4 4s-4-1.79-4-4V5c0-1.38 1.12-2.5 2.5-2.5s2.5 1.12 2.5 2.5v10.5c0 .55-.45 1-1 1s-1-.45-1-1V6H10v9.5c0 1.38 1.12 2.5 2.5 2.5s2.5-1.12 2.5-2.5V5c0-2.21-1.79-4-4-4S7 2.79 7 5v12.5c0 3.04 2.46 5.5 5.5 5.5s5.5-2.46 5.5-5.5V6h-1.5z\"/>";
     private const string UploadIcon = "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M19.35 10.04C18.67 6.59 15.64 4 12 4 9.11 4 6.6 5.64 5.35 8.04 2.34 8.36 0 10.91 0 14c0 3.31 2.69 6 6 6h13c2.76 0 5-2.24 5-5 0-2.64-2.05-4.78-4.65-4.96zM14 13v4h-4v-4H7l5-5 5 5h-3z\"/>";
@@ -432,8 +433,8 @@ public partial class Upload : ComponentBase
     {
         await base.OnInitializedAsync();
 
-        // Start the timer
-        var timer = new Timer(_ =>
+        // Start the timer. Dispose stops it when the page is left.
+        timer = new Timer(_ =>
         {
             // The timer callback runs outside Blazor's synchronization context. InvokeAsync brings
             // the fetch and StateHasChanged back onto the renderer.
@@ -443,6 +444,11 @@ public partial class Upload : ComponentBase
                 StateHasChanged();
             });
         }, null, 0, 30000);
+    }
+
+    public void Dispose()
+    {
+        timer?.Dispose();
     }
 
     private async Task LoadFileAsync(InputFileChangeEventArgs e)
