@@ -184,6 +184,18 @@ public class UploadTests : InfoNivTestContext
     }
 
     [Fact]
+    public void ListRefreshFailureShowsReasonAndLeavesRefreshUsable()
+    {
+        var cut = RenderUpload();
+        Api = _ => throw new HttpRequestException("Connexion perdue");
+
+        cut.Find(".mud-icon-button").Click();
+
+        cut.WaitForAssertion(() => Assert.Equal("Connexion perdue", Alerte(cut, Severity.Error)));
+        Assert.False(cut.Find(".mud-icon-button").HasAttribute("disabled"));
+    }
+
+    [Fact]
     public async Task LeavingThePageStopsThe30SecondRefresh()
     {
         RenderUpload();

@@ -609,24 +609,34 @@ public partial class Upload : ComponentBase, IDisposable
     {
         isRefreshing = true;
 
-        using var client = _clientFactory.CreateClient("ServerAPI.NoAuthenticationClient");
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("InfoNIV", AccessToken);
-
-        var response = await client.GetAsync("/api/FichierAssureur/MesFichiers");
-
-        if (response.IsSuccessStatusCode)
+        try
         {
-            MesFichiersDto r = await response.Content.ReadFromJsonAsync<MesFichiersDto>();
-            // The whole list is replaced on each refresh, not merged.
-            resultat = r;
-            isDownloading = false;
-            isRefreshing = false;
+            using var client = _clientFactory.CreateClient("ServerAPI.NoAuthenticationClient");
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("InfoNIV", AccessToken);
+
+            var response = await client.GetAsync("/api/FichierAssureur/MesFichiers");
+
+            if (response.IsSuccessStatusCode)
+            {
+                MesFichiersDto r = await response.Content.ReadFromJsonAsync<MesFichiersDto>();
+                // The whole list is replaced on each refresh, not merged.
+                resultat = r;
+                isDownloading = false;
+                isRefreshing = false;
+            }
+            else
+            {
+                // Any non-success status on the list request sends the user to the InfoZone address
+                // with a full page load.
+                Navigation.NavigateTo($"{_configuration["InfoZoneBaseUrl"]}", forceLoad: true);
+            }
         }
-        else
+        catch (Exception ex)
         {
-            // Any non-success status on the list request sends the user to the InfoZone address
-            // with a full page load.
-            Navigation.NavigateTo($"{_configuration["InfoZoneBaseUrl"]}", forceLoad: true);
+            // Network failures and the timeout end here, as in UploadFileAsync. The flag is reset
+            // so the refresh button becomes usable again, and the next tick tries once more.
+            ErrorMessage = ex.Message;
+            isRefreshing = false;
         }
     }
 
