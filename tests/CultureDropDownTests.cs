@@ -1,6 +1,7 @@
 using System.Globalization;
 using Bunit;
 using GARVALIA.InfoNiv.Client.Components;
+using Microsoft.AspNetCore.Components.WebAssembly.Authentication;
 using MudBlazor;
 
 namespace GARVALIA.InfoNiv.Client.Tests;
@@ -26,6 +27,17 @@ public class CultureDropDownTests : InfoNivTestContext
         var (requete, corps) = Assert.Single(Requetes);
         Assert.Equal(("/api/Langage", "\"en-US\""), (requete.RequestUri!.AbsolutePath, corps));
         Assert.Equal("http://localhost/nulle-part", Navigation.History.First().Uri);
+        Assert.True(Navigation.History.First().Options.ForceLoad);
+    }
+
+    [Fact]
+    public void SignedOutChoiceStillReloadsPage()
+    {
+        Api = _ => throw new AccessTokenNotAvailableException(Navigation, new AccessTokenResult(AccessTokenResultStatus.RequiresRedirect, null!, "authentication/login", null), null);
+
+        Choisir("en-US");
+
+        Assert.Equal("en-US", JSInterop.VerifyInvoke("blazorCulture.set").Arguments.Single());
         Assert.True(Navigation.History.First().Options.ForceLoad);
     }
 

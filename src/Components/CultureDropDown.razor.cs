@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.WebAssembly.Authentication;
 using Microsoft.JSInterop;
 
 
@@ -79,8 +80,15 @@ public partial class CultureDropDown : ComponentBase
             ((IJSInProcessRuntime)JSRuntime).InvokeVoid("blazorCulture.set", newCulture.Name);
             selectedCulture = newCulture;
             // The reload waits for the post to finish, so the server records the new name before
-            // the page is requested again.
-            await Http.PostAsJsonAsync<string>("api/Langage",newCulture.Name);
+            // the page is requested again. Signed out, this client has no token to send; the
+            // reload still follows, and MainLayout then posts the new name without one.
+            try
+            {
+                await Http.PostAsJsonAsync<string>("api/Langage",newCulture.Name);
+            }
+            catch (AccessTokenNotAvailableException)
+            {
+            }
             // A forced reload re-runs startup, because changing the culture of a running
             // WebAssembly app does not reload already-rendered text or resources.
             UrlHelpers.NavigateTo(UrlHelpers.Uri, true);
