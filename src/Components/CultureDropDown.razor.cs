@@ -11,8 +11,6 @@ namespace GARVALIA.InfoNiv.Client.Components;
 public partial class CultureDropDown : ComponentBase
 {
     [Inject] 
-    private NavigationManager UrlHelpers { get; set; }
-    [Inject] 
     private  HttpClient Http { get; set; }
     
     
@@ -91,7 +89,7 @@ public partial class CultureDropDown : ComponentBase
             }
             // A forced reload re-runs startup, because changing the culture of a running
             // WebAssembly app does not reload already-rendered text or resources.
-            UrlHelpers.NavigateTo(UrlHelpers.Uri, true);
+            Navigation.NavigateTo(Navigation.Uri, true);
         }
     }
 
