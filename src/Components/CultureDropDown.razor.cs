@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.WebAssembly.Authentication;
 using Microsoft.JSInterop;
 
@@ -37,36 +38,36 @@ public partial class CultureDropDown : ComponentBase
             _ => ""
         };
 
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.AddMarkupContent(0, "<style>\r\n    .dropdown-culture .mud-input {\r\n        margin-top: 0px !important;\r\n    }\r\n\r\n    .dropdown-culture .mud-select-input {\r\n        font-weight: bold;\r\n        color: var(--garvalia-orange);\r\n    }\r\n</style>\r\n\r\n");
-        __builder.OpenElement(1, "div");
-        __builder.AddAttribute(2, "style", "width:8rem");
-        __builder.OpenComponent<MudBlazor.MudSelect<System.Globalization.CultureInfo>>(3);
-        __builder.AddComponentParameter(4, "Class", (object)"dropdown-culture px-4");
-        __builder.AddComponentParameter(5, "ToStringFunc", (object)(cultureConverter));
-        __builder.AddComponentParameter(6, "Placeholder", (object)("Lang"));
-        __builder.AddComponentParameter(7, "Value", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Globalization.CultureInfo>(selectedCulture));
-        __builder.AddComponentParameter(8, "AnchorOrigin", MudBlazor.Origin.BottomCenter);
-        __builder.AddComponentParameter(9, "ValueChanged", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<System.Globalization.CultureInfo>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.Globalization.CultureInfo>((object)this, ApplySelectedCultureAsync)));
-        __builder.AddComponentParameter(10, "AdornmentColor", MudBlazor.Color.Tertiary);
-        __builder.AddComponentParameter(11, "Variant", MudBlazor.Variant.Text);
-        __builder.AddComponentParameter(12, "Dense", true);
-        __builder.AddComponentParameter(13, "Margin", MudBlazor.Margin.Dense);
-        __builder.AddAttribute(14, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
+        builder.AddMarkupContent(0, "<style>\r\n    .dropdown-culture .mud-input {\r\n        margin-top: 0px !important;\r\n    }\r\n\r\n    .dropdown-culture .mud-select-input {\r\n        font-weight: bold;\r\n        color: var(--garvalia-orange);\r\n    }\r\n</style>\r\n\r\n");
+        builder.OpenElement(1, "div");
+        builder.AddAttribute(2, "style", "width:8rem");
+        builder.OpenComponent<MudBlazor.MudSelect<CultureInfo>>(3);
+        builder.AddComponentParameter(4, "Class", "dropdown-culture px-4");
+        builder.AddComponentParameter(5, "ToStringFunc", cultureConverter);
+        builder.AddComponentParameter(6, "Placeholder", "Lang");
+        builder.AddComponentParameter(7, "Value", selectedCulture);
+        builder.AddComponentParameter(8, "AnchorOrigin", MudBlazor.Origin.BottomCenter);
+        builder.AddComponentParameter(9, "ValueChanged", EventCallback.Factory.Create<CultureInfo>(this, ApplySelectedCultureAsync));
+        builder.AddComponentParameter(10, "AdornmentColor", MudBlazor.Color.Tertiary);
+        builder.AddComponentParameter(11, "Variant", MudBlazor.Variant.Text);
+        builder.AddComponentParameter(12, "Dense", true);
+        builder.AddComponentParameter(13, "Margin", MudBlazor.Margin.Dense);
+        builder.AddAttribute(14, "ChildContent", (RenderFragment)(items =>
         {
             // The order of this array sets the order of the menu items.
             foreach (var culture in supportedCultures)
             {
-                __builder2.OpenComponent<MudBlazor.MudSelectItem<System.Globalization.CultureInfo>>(15);
-                __builder2.AddComponentParameter(16, "Value", culture);
-                __builder2.CloseComponent();
+                items.OpenComponent<MudBlazor.MudSelectItem<CultureInfo>>(15);
+                items.AddComponentParameter(16, "Value", culture);
+                items.CloseComponent();
             }
 
         }
         ));
-        __builder.CloseComponent();
-        __builder.CloseElement();
+        builder.CloseComponent();
+        builder.CloseElement();
     }
 
     private async Task ApplySelectedCultureAsync(CultureInfo newCulture)
