@@ -219,10 +219,9 @@ public partial class MainLayout : LayoutComponentBase
             if (Jeton != null)
             {
                 var response = await NoAuthenticationClient.PostAsJsonAsync("/api/Compte/ValiderJeton", Jeton);
-                if (response.IsSuccessStatusCode is true)
+                if (response.IsSuccessStatusCode)
                 {
-                    var newUser = await response.Content.ReadFromJsonAsync<JWTTokenResponseDto>();
-                    User = newUser;
+                    User = await response.Content.ReadFromJsonAsync<JWTTokenResponseDto>();
                     isLoading = false;
                 }
                 else

@@ -618,9 +618,8 @@ public partial class Upload : ComponentBase, IDisposable
 
             if (response.IsSuccessStatusCode)
             {
-                MesFichiersDto r = await response.Content.ReadFromJsonAsync<MesFichiersDto>();
                 // The whole list is replaced on each refresh, not merged.
-                resultat = r;
+                resultat = await response.Content.ReadFromJsonAsync<MesFichiersDto>();
                 isDownloading = false;
                 isRefreshing = false;
             }
