@@ -201,23 +201,21 @@ public partial class Home : ComponentBase
                 grid.OpenComponent<NivPropertyColumn>(72);
                 grid.AddComponentParameter(73, "Title", L[InfoNivStrings.NIV].Value);
                 grid.AddComponentParameter(74, "Property", (System.Linq.Expressions.Expression<Func<VehiculeDto, string>>)(p => p.Niv));
-                // The cast to bool? matches the column's nullable Sortable parameter type. A plain
-                // bool would not match it.
-                grid.AddComponentParameter(75, "Sortable", (bool?)true);
+                grid.AddComponentParameter(75, "Sortable", true);
                 grid.AddComponentParameter(76, "Align", GridAlign.Start);
                 grid.CloseComponent();
 
                 grid.OpenComponent<NivPropertyColumn>(77);
                 grid.AddComponentParameter(78, "Title", L[InfoNivStrings.Assureur].Value);
                 grid.AddComponentParameter(79, "Property", (System.Linq.Expressions.Expression<Func<VehiculeDto, string>>)(p => p.NomAssureur));
-                grid.AddComponentParameter(80, "Sortable", (bool?)true);
+                grid.AddComponentParameter(80, "Sortable", true);
                 grid.AddComponentParameter(81, "Align", GridAlign.Start);
                 grid.CloseComponent();
 
                 grid.OpenComponent<NivPropertyColumn>(82);
                 grid.AddComponentParameter(83, "Title", L[InfoNivStrings.NumeroPolice].Value);
                 grid.AddComponentParameter(84, "Property", (System.Linq.Expressions.Expression<Func<VehiculeDto, string>>)(p => p.NumeroPolice));
-                grid.AddComponentParameter(85, "Sortable", (bool?)true);
+                grid.AddComponentParameter(85, "Sortable", true);
                 grid.AddComponentParameter(86, "Align", GridAlign.Center);
                 grid.CloseComponent();
 
